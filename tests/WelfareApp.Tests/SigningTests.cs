@@ -32,6 +32,12 @@ public class SigningTests
     }
 
     [Fact]
+    public void ReportsRegistered()
+    {
+        Assert.True(new SelectFile().WIsDllReg());
+    }
+
+    [Fact]
     public void ReadsPageCount()
     {
         Assert.Equal("6", new SelectFile().WPDFReadPages(Scratch.MakePdf("six.pdf", 6)));
