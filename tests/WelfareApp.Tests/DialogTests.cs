@@ -38,10 +38,14 @@ public class DialogTests
     public void PicksFile()
     {
         var file = Scratch.MakePdf("picked.pdf", 1);
-        Assert.Equal(file, new SelectFile().WOpenFile(file));
+        var selectFile = new SelectFile();
+        // Mono's dialog otherwise opens in the folder it last showed, and hangs on Open when that is gone.
+        selectFile.ofd.InitialDirectory = Scratch.Dir;
         using (WhileOpen(form => form.Controls.OfType<ComboBox>().Single(box => box.GetType() == typeof(ComboBox) && box.Text == "").Text = file))
         {
-            Assert.Equal(file, new SelectFile().WOpenFile(""));
+            Assert.Equal(file, selectFile.WOpenFile(""));
+            // A default comes back without a dialog; one shown by mistake is closed and gives the last choice.
+            Assert.Equal("invoice.pdf", selectFile.WOpenFile("invoice.pdf"));
         }
     }
 
