@@ -157,7 +157,7 @@ public class SelectFile
         string filename = rootf;
         if (Directory.Exists(filename))
         {
-            Directory.Delete(filename);
+            Directory.Delete(filename, true);
         }
         if (!Directory.Exists(filename))
         {
@@ -179,7 +179,7 @@ public class SelectFile
         {
             if (reader.NumberOfPages != pgn)
             {
-                for (int j = 1; j < pgn - 1; j++)
+                for (int j = 1; j <= 1; j++)
                 {
                     st = 1;
                     J = 1;
@@ -257,7 +257,7 @@ public class SelectFile
             {
             if (reader.NumberOfPages != pgn)
             {
-                for (int j = 1; j < pgn - 1; j++)
+                for (int j = 1; j <= 1; j++)
                 {
                     for (int i = 1; i <= pgn; i++)
                     {

@@ -70,10 +70,24 @@ public class SigningTests
     {
         var src = Scratch.MakePdf("pages.pdf", 3);
         var targ = Path.Combine(Scratch.Dir, "old.pdf");
-        new SelectFile().WSignatureOld(src, targ, "10", "200", "10", "60", "Approved", "", "", "", "3", Path.Combine(Scratch.Dir, "old"), "1");
+        var rootf = Directory.CreateDirectory(Path.Combine(Scratch.Dir, "old")).FullName;
+        File.Copy(src, Path.Combine(rootf, "page1.pdf")); // left by an earlier run
+        new SelectFile().WSignatureOld(src, targ, "10", "200", "10", "60", "Approved", "", "", "", "3", rootf, "1");
         for (int page = 1; page <= 3; page++)
         {
             AssertSigned(Path.Combine(Scratch.Dir, "oldpage" + page + ".pdf"), "1");
+        }
+    }
+
+    [Fact]
+    public void OldVariantSignsEachInvoice()
+    {
+        var src = Scratch.MakePdf("old-invoices.pdf", 4);
+        var targ = Path.Combine(Scratch.Dir, "old-invoices-signed.pdf");
+        new SelectFile().WSignatureOld(src, targ, "-1", "-1", "-1", "-1", "Approved", "", "", "", "2", Path.Combine(Scratch.Dir, "old-invoices"), "2");
+        for (int part = 1; part <= 2; part++)
+        {
+            AssertSigned(Path.Combine(Scratch.Dir, "old-invoices-signedpage1" + part + ".pdf"), "2");
         }
     }
 
