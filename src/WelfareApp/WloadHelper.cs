@@ -136,6 +136,10 @@ public class SelectFile
         {
             return ex.ToString();
         }
+        finally
+        {
+            msgobj.Attachments.Dispose();
+        }
         return "success";
     }
 

@@ -48,6 +48,7 @@ public class MailTests : IDisposable
         Assert.Contains("Cc: office@welfare.test", message);
         Assert.Contains("filename=first.txt", message);
         Assert.Contains("filename=second.txt", message);
+        File.WriteAllText(Path.Combine(Scratch.Dir, "first.txt"), "the attachment is free once sent");
     }
 
     [Fact]
