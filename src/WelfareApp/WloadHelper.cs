@@ -84,7 +84,7 @@ public class SelectFile
 
     public void WOpenColor(out string R, out string G, out string B)
     {
-        objcolor.ShowDialog().ToString();
+        objcolor.ShowDialog();
         R = objcolor.Color.R.ToString();
         G = objcolor.Color.G.ToString();
         B = objcolor.Color.B.ToString();
@@ -93,7 +93,7 @@ public class SelectFile
     public void WOpenFont(out string fntname, out string fontstyle, out string fontsize)
     {
         objfont.ShowDialog();
-        fntname = objfont.Font.FontFamily.Name.ToString();
+        fntname = objfont.Font.FontFamily.Name;
         fontstyle = objfont.Font.Style.ToString();
         fontsize = objfont.Font.Size.ToString();
     }
@@ -122,7 +122,7 @@ public class SelectFile
             {
                 if (filenm != null)
                 {
-                    var attachment = new System.Net.Mail.Attachment(filenm);
+                    var attachment = new Attachment(filenm);
                     msgobj.Attachments.Add(attachment);
                 }
             }
@@ -145,7 +145,7 @@ public class SelectFile
 
     public string WPDFReadPages(string filename)
     {
-        using (var reader = new iTextSharp.text.pdf.PdfReader(filename))
+        using (var reader = new PdfReader(filename))
         {
             int totalPage = reader.NumberOfPages;
             reader.Close();
@@ -216,9 +216,9 @@ public class SelectFile
         if (Convert.ToInt32(X1) != -1) { x1pos = Convert.ToInt32(X1); }
         if (Convert.ToInt32(Y) != -1) { ypos = Convert.ToInt32(Y); }
         if (Convert.ToInt32(Y1) != -1) { y1pos = Convert.ToInt32(Y1); }
-        var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-        store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadOnly);
-        System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null;
+        var store = new X509Store(StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        X509Certificate2 certificate = null;
         X509Certificate2Collection FilteredCertificates = null;
         if (sno.Trim().Length > 0)
         {
@@ -401,7 +401,7 @@ public class SelectFile
         var pks = new X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
         var reader = new PdfReader(src1);
         var fs = new FileStream(targ1, FileMode.Create);
-        var stamper = iTextSharp.text.pdf.PdfStamper.CreateSignature(reader, fs, '\0');
+        var stamper = PdfStamper.CreateSignature(reader, fs, '\0');
         if (P != -1)
         {
             pgn = reader.NumberOfPages;
@@ -426,8 +426,8 @@ public class SelectFile
         appearance.GetLayer(2);
         var fnt = FontFactory.GetFont(FontFactory.HELVETICA, 7f, Font.NORMAL);
         appearance.Layer2Font = fnt;
-        string subj = cert.Subject.ToString();
-        subj = subj.Split(',')[0].ToString();
+        string subj = cert.Subject;
+        subj = subj.Split(',')[0];
         subj = subj.Replace("CN=", "");
         subj = CertificateInfo.GetSubjectFields(chain[0]).GetField("CN");
             
@@ -453,7 +453,7 @@ public class SelectFile
         string src = outputPath;
         var reader = new PdfReader(pdfFilePath);
         var document = new Document();
-        var copy = new PdfCopy(document, new System.IO.FileStream(src, FileMode.Create));
+        var copy = new PdfCopy(document, new FileStream(src, FileMode.Create));
         document.Open();
         copy.AddPage(copy.GetImportedPage(reader, startPage));
         document.Close();
@@ -461,11 +461,11 @@ public class SelectFile
 
     private void Splitpdf(string pdfFilePath, string outputPath, int startPage, int interval)
     {
-        using (var reader = new iTextSharp.text.pdf.PdfReader(pdfFilePath))
+        using (var reader = new PdfReader(pdfFilePath))
         {
             var document = new Document();
             string src = outputPath;
-            var copy = new PdfCopy(document, new System.IO.FileStream(src, FileMode.Create));
+            var copy = new PdfCopy(document, new FileStream(src, FileMode.Create));
             document.Open();
             for (int page = startPage; page < (startPage + interval); page++)
             {
