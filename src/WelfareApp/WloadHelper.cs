@@ -158,14 +158,13 @@ public class SelectFile
         src_ = src;
         targ_ = targ;
         targnew_ = targ;
-        string filename = rootf;
-        if (Directory.Exists(filename))
+        if (Directory.Exists(rootf))
         {
-            Directory.Delete(filename, true);
+            Directory.Delete(rootf, true);
         }
-        if (!Directory.Exists(filename))
+        if (!Directory.Exists(rootf))
         {
-            Directory.CreateDirectory(filename);
+            Directory.CreateDirectory(rootf);
         }
         
         this.Reasontext = Reasontext;
@@ -193,7 +192,7 @@ public class SelectFile
                         if (rangeToSel == st)
                         {
                             ctr++;
-                            srct = filename + "\\page" + j + ctr + ".pdf";
+                            srct = rootf + "\\page" + j + ctr + ".pdf";
                             Splitpdf(src, srct, J, rangeToSel);
                             J = J + rangeToSel;
                             st = 0;
@@ -207,7 +206,7 @@ public class SelectFile
                 for (int j = 0; j < pgn; j++)
                 {
                     ctr++;
-                    srct = filename + "\\page" + ctr + ".pdf";
+                    srct = rootf + "\\page" + ctr + ".pdf";
                     SplitAndSaveInterval(src, srct, ctr);
                 }
             }
@@ -265,7 +264,7 @@ public class SelectFile
                 {
                     for (int i = 1; i <= pgn; i++)
                     {
-                        src_ = filename + "\\page" + j + i + ".pdf";
+                        src_ = rootf + "\\page" + j + i + ".pdf";
                         filename_ = targnew_;
                         filename_ = filename_.Replace(".pdf", "");
                         targ_ = filename_ + "page" + j + i + ".pdf";
@@ -277,7 +276,7 @@ public class SelectFile
             {
                 for (int j = 1; j <= pgn; j++)
                 {
-                    src_ = filename + "\\page" + j + ".pdf";
+                    src_ = rootf + "\\page" + j + ".pdf";
                     filename_ = targnew_;
                     filename_ = filename_.Replace(".pdf", "");
                     targ_ = filename_ + "page" + j + ".pdf";
@@ -297,10 +296,9 @@ public class SelectFile
         src_ = src;
         targ_ = targ;
         targnew_ = targ;
-        string filename = rootf;
-        if (!Directory.Exists(filename))
+        if (!Directory.Exists(rootf))
         {
-            Directory.CreateDirectory(filename);
+            Directory.CreateDirectory(rootf);
         }
         this.Reasontext = Reasontext;
         this.Contacttext = Contacttext;
@@ -317,7 +315,7 @@ public class SelectFile
             for (int j = 0; j < pgn; j++)
             {
                 ctr++;
-                srct = filename + "\\page" + ctr + ".pdf";
+                srct = rootf + "\\page" + ctr + ".pdf";
                 Splitpdf(src, srct, st, rangeToSel);
                 st = st + rangeToSel;
             }
@@ -325,7 +323,7 @@ public class SelectFile
         else
         {
             ctr++;
-            srct = filename + "\\page" + ctr + ".pdf";
+            srct = rootf + "\\page" + ctr + ".pdf";
             SplitAndSaveInterval(src, srct, ctr);
         }
         if (Convert.ToInt32(X) != -1) {xpos = Convert.ToInt32(X);}
@@ -377,7 +375,7 @@ public class SelectFile
         {
             for (int j = 0; j < pgn; j++)
             {
-                src_ = filename + "\\page" + i + ".pdf";
+                src_ = rootf + "\\page" + i + ".pdf";
                 filename_ = targnew_;
                 filename_ = filename_.Replace(".pdf", "");
                 targ_ = filename_ + "page" + i + ".pdf";
@@ -394,13 +392,11 @@ public class SelectFile
     
     private string SignWithThisCert(X509Certificate2 cert, int pgn, int P)
     {
-        string src1 = src_;
-        string targ1 = targ_;
         var adder = new X509CertificateParser();
         var chain = new Org.BouncyCastle.X509.X509Certificate[] { adder.ReadCertificate(cert.RawData) };
         var pks = new X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
-        var reader = new PdfReader(src1);
-        var fs = new FileStream(targ1, FileMode.Create);
+        var reader = new PdfReader(src_);
+        var fs = new FileStream(targ_, FileMode.Create);
         var stamper = PdfStamper.CreateSignature(reader, fs, '\0');
         if (P != -1)
         {
@@ -450,10 +446,9 @@ public class SelectFile
 
     private void SplitAndSaveInterval(string pdfFilePath, string outputPath, int startPage)
     {
-        string src = outputPath;
         var reader = new PdfReader(pdfFilePath);
         var document = new Document();
-        var copy = new PdfCopy(document, new FileStream(src, FileMode.Create));
+        var copy = new PdfCopy(document, new FileStream(outputPath, FileMode.Create));
         document.Open();
         copy.AddPage(copy.GetImportedPage(reader, startPage));
         document.Close();
@@ -464,8 +459,7 @@ public class SelectFile
         using (var reader = new PdfReader(pdfFilePath))
         {
             var document = new Document();
-            string src = outputPath;
-            var copy = new PdfCopy(document, new FileStream(src, FileMode.Create));
+            var copy = new PdfCopy(document, new FileStream(outputPath, FileMode.Create));
             document.Open();
             for (int page = startPage; page < (startPage + interval); page++)
             {
