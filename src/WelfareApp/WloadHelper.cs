@@ -102,9 +102,9 @@ public class SelectFile
     {
         var clnt = new SmtpClient();
         clnt.Credentials = new System.Net.NetworkCredential(uid, psw);
-        var creden = prthst.Split(':');
-        clnt.Host = creden[0];
-        clnt.Port = Convert.ToInt32(creden[1]);
+        var hostAndPort = prthst.Split(':');
+        clnt.Host = hostAndPort[0];
+        clnt.Port = Convert.ToInt32(hostAndPort[1]);
         clnt.EnableSsl = true;
         msgobj = new MailMessage();
         msgobj.From = new MailAddress(uid, uid, System.Text.Encoding.UTF8);
@@ -176,7 +176,7 @@ public class SelectFile
         string srct = src;
         int pgn = Convert.ToInt32(pgns);
         int st = 1;
-        int J = 1;
+        int startPage = 1;
         int rangeToSel = Convert.ToInt32(npagesIninv);
         if (pgn > 1)
         {
@@ -185,7 +185,7 @@ public class SelectFile
                 for (int j = 1; j <= 1; j++)
                 {
                     st = 1;
-                    J = 1;
+                    startPage = 1;
                     ctr = 0;
                     for (int i = 1; i <= reader.NumberOfPages; i++)
                     {
@@ -193,8 +193,8 @@ public class SelectFile
                         {
                             ctr++;
                             srct = rootf + "\\page" + j + ctr + ".pdf";
-                            Splitpdf(src, srct, J, rangeToSel);
-                            J = J + rangeToSel;
+                            Splitpdf(src, srct, startPage, rangeToSel);
+                            startPage = startPage + rangeToSel;
                             st = 0;
                         }
                         st++;
@@ -392,8 +392,8 @@ public class SelectFile
     
     private string SignWithThisCert(X509Certificate2 cert, int pgn, int P)
     {
-        var adder = new X509CertificateParser();
-        var chain = new Org.BouncyCastle.X509.X509Certificate[] { adder.ReadCertificate(cert.RawData) };
+        var parser = new X509CertificateParser();
+        var chain = new Org.BouncyCastle.X509.X509Certificate[] { parser.ReadCertificate(cert.RawData) };
         var pks = new X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
         var reader = new PdfReader(src_);
         var fs = new FileStream(targ_, FileMode.Create);
@@ -432,8 +432,8 @@ public class SelectFile
         n2.LineTo(500, 0);
         n2.Stroke();
         n2.BeginText();
-        var helvSymbol = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
-        n2.SetFontAndSize(helvSymbol, 6);
+        var helvetica = BaseFont.CreateFont("Helvetica", BaseFont.CP1252, false);
+        n2.SetFontAndSize(helvetica, 6);
         n2.SetTextMatrix(1f, 1f);
         n2.ShowTextAligned(PdfContentByte.ALIGN_LEFT, subj ?? "", 47f, 20f, 0f);
         n2.EndText();
